@@ -1,0 +1,8 @@
+#pragma warning disable CS1591
+
+namespace Pridevio.Security
+{
+    class ConvertUtil
+    {
+    }
+}

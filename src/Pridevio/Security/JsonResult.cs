@@ -1,0 +1,6 @@
+namespace Pridevio.Security
+{
+    class JsonResult : ERet
+    {
+    }
+}

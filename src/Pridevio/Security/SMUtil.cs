@@ -1,0 +1,63 @@
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.X509;
+using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1.GM;
+using System.Text;
+using Pridevio.Entities;
+using System;
+using Pridevio.Utils;
+using Pridevio.ErrorObject;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Digests;
+using Pridevio.Security.Crypto.Extension;
+
+namespace Pridevio.Security
+{
+    class SMUtil
+    {
+        //参数仅公钥和原文、签名参数
+        public static bool VerifySigner(byte[] pubKey, byte[] sigData, byte[] pbData)
+        {
+
+            SM2Signer Signer = new SM2Signer();
+            ECPublicKeyParameters pubKeyRecover = (ECPublicKeyParameters)(new X509CertificateParser().ReadCertificate(pubKey)).GetPublicKey();
+            Signer.Init(false, new ParametersWithID(pubKeyRecover, Encoding.UTF8.GetBytes("1234567812345678"))); //用默认的USERID
+
+            Signer.BlockUpdate(pbData, 0, pbData.Length);
+            return Signer.VerifySignature(sigData);
+
+        }
+
+        /// <summary>
+        /// 判断算法是否为SM2算法
+        /// </summary>
+        /// <param name="alg"></param>
+        /// <returns></returns>
+        public static bool AreSM2Alg(string alg)
+        {
+            bool isMatch = alg == "1.2.156.10197.1.501" || alg.Contains("1.2.156.10197.1.301");
+            if (!isMatch)
+            {
+                isMatch = AreSM3Digest(alg);
+            }
+            return isMatch;
+        }
+
+        public static bool AreSM2Alg(X509Certificate2 xcert)
+        {
+            return xcert != null && AreSM2Alg(xcert.SignatureAlgorithm.Value);
+        }
+
+        public static bool AreSM3Digest(string alg)
+        {
+            return alg == "1.2.156.10197.1.401" || DigestAlgorithms.GetDigest(alg) == "SM3";
+        }
+    }
+
+
+
+
+}

@@ -833,7 +833,7 @@ namespace EvteNo.BLL
             return result;
         }
 
-        private string url = "http://203.0.113.127:8080/UTCDPC/mobile/writeSource";
+        private string url = Environment.GetEnvironmentVariable("PRIDEVIO_WRITESOURCE_URL") ?? "http://203.0.113.127:8080/UTCDPC/mobile/writeSource";
         public string GetSigPack(string parmStr)
         {
             String result = String.Empty;

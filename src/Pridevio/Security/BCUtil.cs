@@ -1,6 +1,5 @@
 using System.IO;
 
-using Pridevio.Utility;
 using Pridevio.Utils.NLog;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Cms;
@@ -21,6 +20,7 @@ using System.Text;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Crypto.Parameters;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace Pridevio.Security
 {
@@ -45,7 +45,8 @@ namespace Pridevio.Security
                 //数字签名?
                 try
                 {
-                    new CmsSignedDataParser(srcData, out definiteLength);
+                    new CmsSignedDataParser(srcData);
+                    definiteLength = true;
                 }
                 catch
                 {
@@ -59,7 +60,8 @@ namespace Pridevio.Security
                     //数字信封?
                     try
                     {
-                        new CmsEnvelopedDataParser(srcData, out definiteLength);
+                        new CmsEnvelopedDataParser(srcData);
+                        definiteLength = true;
                         if (definiteLength)
                         {
                             flag = 2;
@@ -88,7 +90,8 @@ namespace Pridevio.Security
             try
             {
                 bool definiteLength = false;
-                new CmsSignedDataParser(srcData, out definiteLength);
+                new CmsSignedDataParser(srcData);
+                definiteLength = true;
                 return definiteLength;
             }
             catch
@@ -105,7 +108,8 @@ namespace Pridevio.Security
             try
             {
                 bool definiteLength = false;
-                CmsEnvelopedDataParser ds = new CmsEnvelopedDataParser(srcData, out definiteLength);
+                CmsEnvelopedDataParser ds = new CmsEnvelopedDataParser(srcData);
+                definiteLength = true;
                 return definiteLength;
             }
             catch
@@ -476,8 +480,9 @@ namespace Pridevio.Security
         {
             byte[] signData = null;
 
-            using (RSACryptoServiceProvider key = (RSACryptoServiceProvider)xcert.PrivateKey)
+            using (RSACryptoServiceProvider key = new RSACryptoServiceProvider())
             {
+                key.ImportParameters(xcert.GetRSAPrivateKey().ExportParameters(true));
                 signData = key.SignData(Encoding.UTF8.GetBytes(data), hashAlg);
             }
 
@@ -776,12 +781,7 @@ namespace Pridevio.Security
                 return null;
             }
 
-            string keyContainer = ((RSACryptoServiceProvider)cert.PrivateKey).CspKeyContainerInfo.UniqueKeyContainerName;
-
-            CspParameters csp = new CspParameters();
-            csp.KeyContainerName = keyContainer;
-
-            using (RSACryptoServiceProvider rcsp = new RSACryptoServiceProvider(csp))
+            using (RSA rcsp = cert.GetRSAPrivateKey())
             {
                 //导出RSA密钥信息,包含私钥
                 RSAParameters rp = rcsp.ExportParameters(true);

@@ -125,7 +125,9 @@ namespace Pridevio.Security
                 Asn1Sequence asn1Sequence = (Asn1Sequence)Asn1Sequence.GetInstance(obj[2]);
                 // Appends recdata as [0] content to the inner contentInfo. A contentInfo holding
                 // only its type thus gains attached content.
-                asn1Sequence.AddObject((Asn1Encodable)new DerTaggedObject(0, (Asn1Encodable)new DerOctetString(recdata)));
+                Asn1EncodableVector contentInfo = Asn1EncodableVector.FromEnumerable(asn1Sequence);
+                contentInfo.Add((Asn1Encodable)new DerTaggedObject(0, (Asn1Encodable)new DerOctetString(recdata)));
+                asn1Sequence = new DerSequence(contentInfo);
                 // SignedData is rebuilt from elements 0 to 4 of the input, read as version,
                 // digestAlgorithms, contentInfo, a tagged field and signerInfos. That layout must
                 // match, and any later element is dropped.

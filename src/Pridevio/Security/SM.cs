@@ -13,7 +13,7 @@ using Org.BouncyCastle.Crypto;
 using System.Security.Cryptography;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.X509.Extension;
-using Org.BouncyCastle.Asn1.Gm;
+using Org.BouncyCastle.Asn1.GM;
 using Org.BouncyCastle.Asn1.Pkcs;
 using EvteNo.SM;
 using Org.BouncyCastle.Utilities;

@@ -105,6 +105,40 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void OnlyValidStoreCertificatesWithTheRightUsageAreChosen()
+        {
+            string dn = "SecurityTest usage " + Guid.NewGuid().ToString("N");
+            X509Certificate2 signOnly, expired;
+            using (RSA rsa = RSA.Create(2048))
+            {
+                CertificateRequest request = new CertificateRequest("CN=" + dn + " sign-only", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, false));
+                signOnly = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+                request = new CertificateRequest("CN=" + dn + " expired", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, false));
+                expired = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-10), DateTimeOffset.UtcNow.AddDays(-1));
+            }
+            using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(signOnly);
+                store.Add(expired);
+                try
+                {
+                    Assert.Equal("0", sig.SignMsgDetached("m", dn + " sign-only").Code);
+                    Assert.Equal("0x400030", JsonConvert.DeserializeObject<ERet>(new EvteNo.BLL.PRIDEVIO_InterFace().EnvelopMsgByKey(
+                        JsonConvert.SerializeObject(new { data = "m", dn = dn + " sign-only", encAlg = "1.2.840.113549.3.7" }))).Code);
+                    Assert.Equal("0x400032", sig.SignMsgDetached("m", dn + " expired").Code);
+                }
+                finally
+                {
+                    store.Remove(signOnly);
+                    store.Remove(expired);
+                }
+            }
+        }
+
+        [Fact]
         public void SignEncryptSignWrapsAnSm2EnvelopeOfTheSignedFile()
         {
             string src = f.NewFile("mix-src.txt", "mixed file");

@@ -92,7 +92,7 @@ namespace EvteNo
         {
             return Run(() =>
             {
-                ERet ret = null;
+                ERet ret = ReturnUtil.Error(Errs.ErrCode.VfySigFileFail);
                 foreach (String file in srcFiles)
                 {
                     ret = new Sig().VerifyFileDetached(signValFile, file);

@@ -19,6 +19,7 @@ namespace Security.Tests
     public class FacadeTests
     {
         private const string Des3 = "1.2.840.113549.3.7";
+        private const string Sha256 = "2.16.840.1.101.3.4.2.1";
 
         private readonly StoreFixture f;
         private readonly PRIDEVIO_InterFace api = new PRIDEVIO_InterFace();
@@ -45,10 +46,16 @@ namespace Security.Tests
             return (string)JObject.Parse(result)["Code"];
         }
 
+        private static string DigestOid(string signature)
+        {
+            return new CmsSignedData(Convert.FromBase64String(signature)).GetSignerInfos().GetSigners().Cast<SignerInformation>().Single().DigestAlgOid;
+        }
+
         [Fact]
         public void SignMsgDetachedVerifiesOnlyAgainstItsData()
         {
-            string signature = (string)Ok(api.SignMsgDetached(P(new { data = "facade data", dn = f.Dn, hashAlg = "SHA1" })));
+            string signature = (string)Ok(api.SignMsgDetached(P(new { data = "facade data", dn = f.Dn, hashAlg = "SHA256" })));
+            Assert.Equal(Sha256, DigestOid(signature));
             Assert.Equal("VALID", (string)Ok(api.VerifyMsgDetached(P(new { signVal = signature, data = "facade data" }))));
             Assert.Equal("0x400033", Code(api.VerifyMsgDetached(P(new { signVal = signature, data = "other data" }))));
         }
@@ -64,7 +71,8 @@ namespace Security.Tests
         public void SignMsgsDetachedAndSignMsgsSignEachInput()
         {
             string[] datas = { "one", "two" };
-            JObject detached = (JObject)Ok(api.SignMsgsDetached(P(new { datas, dn = f.Dn, hashAlg = "SHA1" })));
+            JObject detached = (JObject)Ok(api.SignMsgsDetached(P(new { datas, dn = f.Dn, hashAlg = "SHA256" })));
+            Assert.Equal(Sha256, DigestOid((string)detached["one"]));
             JObject attached = (JObject)Ok(api.SignMsgs(P(new { datas, dn = f.Dn, hashAlg = "SHA1" })));
             foreach (string data in datas)
             {
@@ -129,6 +137,8 @@ namespace Security.Tests
             string byKey = Path.Combine(f.Dir, "env-key.env");
             Ok(api.EnvelopFile(P(new { srcFile = src, outFile = byCert, certInfo = f.CertBase64, encAlg = Des3 })));
             Ok(api.EnvelopFileByKey(P(new { srcFile = src, dn = f.Dn, outFile = byKey })));
+            // With no encAlg the content is enveloped with AES-256-CBC.
+            Assert.Equal(CmsEnvelopedGenerator.Aes256Cbc, new CmsEnvelopedData(File.ReadAllBytes(byKey)).EncryptionAlgOid);
             foreach (string encFile in new[] { byCert, byKey })
             {
                 string decFile = encFile + ".dec";

@@ -6,6 +6,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json;
 using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509.Store;
 using Pridevio.Security;
 using Xunit;
 
@@ -59,6 +61,8 @@ namespace Security.Tests
                 Assert.True(publicKey.VerifyData(data, fromPfx, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
                 byte[] fromCert = Convert.FromBase64String(Ok(sig.SignMsgPkcs1("pkcs1 message", f.Cert)));
                 Assert.True(publicKey.VerifyData(data, fromCert, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+                // The certificate's key still signs after a PKCS#1 signature.
+                Ok(sig.SignMsgDetached("after pkcs1", f.Cert));
             }
         }
 
@@ -102,6 +106,38 @@ namespace Security.Tests
             Assert.Equal("0x400032", sig.SignMsgDetached("m", "no such subject " + Guid.NewGuid()).Code);
             string signature = Ok(sig.SignMsgDetached("original", f.Cert));
             Assert.Equal("0x400033", sig.VerifyMsgDetached(signature, "tampered").Code);
+            Assert.Equal("0x400042", sig.SignFileEncapsulated(f.NewFile("fail-src.txt", "m"), Path.Combine(f.Dir, "no-such-dir", "out.p7"), f.Cert).Code);
+        }
+
+        private static X509Certificate2 SelfSigned(string subject, RSA rsa)
+        {
+            CertificateRequest request = new CertificateRequest(subject, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            return request.Create(request.SubjectName, X509SignatureGenerator.CreateForRSA(rsa, RSASignaturePadding.Pkcs1),
+                DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1), new byte[] { 1 });
+        }
+
+        [Fact]
+        public void AnInvalidSignerFailsTheSignatureEvenWhenTheLastSignerIsValid()
+        {
+            using (RSA rsaA = RSA.Create(2048))
+            using (RSA rsaB = RSA.Create(2048))
+            {
+                var certA = DotNetUtilities.FromX509Certificate(SelfSigned("CN=A signer", rsaA));
+                var certB = DotNetUtilities.FromX509Certificate(SelfSigned("CN=B signer", rsaB));
+                var keyB = DotNetUtilities.GetRsaKeyPair(rsaB).Private;
+                // Signer A's signature is made with B's key, so it fails. Signers of equal length sort by issuer,
+                // so B's valid one comes last.
+                CmsSignedDataGenerator generator = new CmsSignedDataGenerator();
+                generator.AddSigner(keyB, certA, CmsSignedGenerator.DigestSha1);
+                generator.AddSigner(keyB, certB, CmsSignedGenerator.DigestSha1);
+                generator.AddCertificates(X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(new[] { certA, certB })));
+                byte[] signed = generator.Generate(new CmsProcessableByteArray(Encoding.UTF8.GetBytes("two signers")), true).GetEncoded();
+
+                Assert.Equal("0x400033", sig.VerifyMsgEncapsulated(Convert.ToBase64String(signed)).Code);
+                string signedFile = Path.Combine(f.Dir, "two-signers.p7");
+                File.WriteAllBytes(signedFile, signed);
+                Assert.Equal("0x400043", sig.VerifyFileEncapsulated(signedFile).Code);
+            }
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace EvteNo.BLL
                         String hashAlg = dictParm["hashAlg"].ToString();
                         String pin = dictParm["pin"].ToString();
                         String proId = dictParm["proID"].ToString().Replace("@", "+").Replace(" ", "+");
-                        result = service.SignMsgDetached(inMsg, dn, EvteNo.SHA1);
+                        result = service.SignMsgDetached(inMsg, dn, hashAlg);
                     }
                     else
                     {
@@ -63,7 +63,7 @@ namespace EvteNo.BLL
                         String inMsg = dictParm["data"].ToString();
                         String dn = dictParm["dn"].ToString();                        
                         String hashAlg = dictParm["hashAlg"].ToString();
-                        result = l_service.SignMsgDetached(inMsg, dn, EvteNo.SHA1);
+                        result = l_service.SignMsgDetached(inMsg, dn, hashAlg);
                     }
                     else
                     {
@@ -98,7 +98,7 @@ namespace EvteNo.BLL
                     List<String> l_inMsgs = FnUtil.ToList(dictParm["datas"]);
                     String dn = dictParm["dn"].ToString();
                     String hashAlg = dictParm["hashAlg"].ToString();
-                    result = l_service.SignMsgsDetached(l_inMsgs, dn, EvteNo.SHA1);
+                    result = l_service.SignMsgsDetached(l_inMsgs, dn, hashAlg);
                 }
                 else
                 {
@@ -855,7 +855,7 @@ namespace EvteNo.BLL
                     string certInfo = ut.getCertInfo(l_dnName, l_certPassword);
                     EvteNo l_service = new EvteNo();
                     sealInfo = l_service.SignMsg(sealInfo, l_dnName, EvteNo.SHA1);
-                    sealInfo = JsonUtil.DeserializeDict<String>(sealInfo)["Result"].ToString();
+                    sealInfo = JsonUtil.DeserializeDict<String>(sealInfo)["Result"]?.ToString();
                     certInfo = l_service.SignMsg(certInfo, l_dnName, EvteNo.SHA1);
                     if (sealInfo == null || sealInfo.Equals("") || certInfo == null || certInfo.Equals(""))
                     {
@@ -871,7 +871,7 @@ namespace EvteNo.BLL
 
                     String msg = HttpRequest.CreatePostHttpResponse(url, dict);
                     msg = msg.Replace("\"", "");
-                    if (msg.Contains("0"))
+                    if (msg.Trim().Equals("0"))
                     {
                         msgResult.Code = "0";
                         msgResult.Result = "success";

@@ -837,6 +837,12 @@ namespace Pridevio.Security
                 {
                     res = Arrays.AreEqual(contentDigest, signerInfo.GetContentDigest());
                 }
+
+                //任一签名者验证失败即失败
+                if (!res)
+                {
+                    break;
+                }
             }
 
             return res;
@@ -870,6 +876,12 @@ namespace Pridevio.Security
                 if (res && contentDigest != null)
                 {
                     res = Arrays.AreEqual(contentDigest, signerInfo.GetContentDigest());
+                }
+
+                //任一签名者验证失败即失败
+                if (!res)
+                {
+                    break;
                 }
             }
 

@@ -24,6 +24,9 @@ namespace Pridevio.Security
 
         static string _UJARECKP = "";
 
+        //解出 _UJARECKP 的私钥
+        static string _UJARECKPFrom = "";
+
         public static string DevelopMsgPKCS7(string encData,string privateKey="")
         {
             try
@@ -70,7 +73,7 @@ namespace Pridevio.Security
                 pkey = UECfgs.NSCfg.UJASMKP; //私钥
             }
             //窗口传进的单位私钥和UJARECKP判断
-            if (!string.IsNullOrEmpty(pkey) && string.IsNullOrEmpty(_UJARECKP))
+            if (!string.IsNullOrEmpty(pkey) && (string.IsNullOrEmpty(_UJARECKP) || pkey != _UJARECKPFrom))
             {
 
 
@@ -85,6 +88,7 @@ namespace Pridevio.Security
 
                 byte[] rkey = Hex.Decode("YOUR_SM4_KEY_HEX");
                 _UJARECKP = Hex.ToHexString(sm.SM4DecMsg(iv, rkey, content, "SM4/CBC/PKCS7Padding"));
+                _UJARECKPFrom = pkey;
             }
 
       

@@ -82,7 +82,7 @@ namespace Pridevio.Security
         /// <param name="certBase64">加密公钥证书</param>
         /// <param name="encAlg">加密算法</param>
         /// <returns>[0]:成功，[1]:"加密串，[2],错误描述</returns>
-        public ERet EnvelopMsg(string data, string certBase64, string encAlg = "1.2.840.113549.3.4")
+        public ERet EnvelopMsg(string data, string certBase64, string encAlg = "2.16.840.1.101.3.4.1.42")
         {
             try
             {
@@ -103,7 +103,7 @@ namespace Pridevio.Security
         /// <param name="certBase64">加密公钥证书</param>
         /// <param name="bSrcKey">false:一个公钥对应多个数据，生成对称密钥一次加密rec对应的密文</param>
         /// <returns>[0]:成功，[1]:"密文dic,key=原数据；value=密文，[2],错误描述</returns>
-        public ERet EnvelopMsgMulti(string[] data, string certBase64, string encAlg = "1.2.840.113549.3.4", bool bSrcKey = false)
+        public ERet EnvelopMsgMulti(string[] data, string certBase64, string encAlg = "2.16.840.1.101.3.4.1.42", bool bSrcKey = false)
         {
             try
             {
@@ -115,7 +115,7 @@ namespace Pridevio.Security
                     string[] encArray = tmpRet.Result as string[];
                     for (int i = 0; i < encArray.Length; i++)
                     {
-                        dicData.Add(data[i], encArray[i]);
+                        dicData[data[i]] = encArray[i];
                     }
                     tmpRet.Result = dicData;
                 }
@@ -135,7 +135,7 @@ namespace Pridevio.Security
         /// <param name="publicKey">1024位公钥</param>
         /// <param name="encAlg">加密算法1.2.840.113549.3.2、1.2.840.113549.3.4、1.2.840.113549.3.7</param>
         /// <returns>[0]:成功，[1]:"非对称加密结果”[2],错误描述</returns>
-        public ERet EnvelopMsgAsym(string data, string publicKey, string encAlg = "1.2.840.113549.3.4")
+        public ERet EnvelopMsgAsym(string data, string publicKey, string encAlg = "2.16.840.1.101.3.4.1.42")
         {
             string encData = string.Empty;
             try
@@ -167,7 +167,7 @@ namespace Pridevio.Security
         /// <param name="certDn">加密证书</param>
         /// <param name="encAlg">加密算法</param>
         /// <returns>[0]:成功，[1]:"加密串，[2],错误描述</returns>
-        public ERet EnvelopMsgUkey(string data, string certDn, string encAlg = "1.2.840.113549.3.4")
+        public ERet EnvelopMsgUkey(string data, string certDn, string encAlg = "2.16.840.1.101.3.4.1.42")
         {
             try
             {
@@ -188,7 +188,7 @@ namespace Pridevio.Security
         /// <param name="data">待加密数据</param>
         /// <param name="pfxfile">加密证书</param>
         /// <param name="pfxpwd">证书密码</param>
-        public ERet EnvelopMsgPfx(string data, string pfxfile, string pfxpwd, string encAlg = "1.2.840.113549.3.4")
+        public ERet EnvelopMsgPfx(string data, string pfxfile, string pfxpwd, string encAlg = "2.16.840.1.101.3.4.1.42")
         {
             try
             {
@@ -369,7 +369,7 @@ namespace Pridevio.Security
         /// <param name="certBase64">加密证书</param>
         /// <param name="encAlg">加密算法</param>
         /// <returns>[0]:"成功，[1]:,[2],错误描述</returns>
-        public ERet EnvelopFile(string srcFile, string encFile, string certBase64, string encAlg = "1.2.840.113549.3.4")
+        public ERet EnvelopFile(string srcFile, string encFile, string certBase64, string encAlg = "2.16.840.1.101.3.4.1.42")
         {
 
             try
@@ -391,7 +391,7 @@ namespace Pridevio.Security
         /// <param name="certDn">加密证书</param>
         /// <param name="encAlg">加密算法1.2.840.113549.3.2、1.2.840.113549.3.4、1.2.840.113549.3.7</param>
         /// <returns>[0]:"成功，[1]:"，[2],错误描述</returns>
-        public ERet EnvelopFileUkey(string srcFile, string encFile, string certDn, string encAlg = "1.2.840.113549.3.4")
+        public ERet EnvelopFileUkey(string srcFile, string encFile, string certDn, string encAlg = "2.16.840.1.101.3.4.1.42")
         {
             try
             {
@@ -405,7 +405,7 @@ namespace Pridevio.Security
                 return ReturnUtil.Exception(ex);
             }
         }
-        public ERet EnvelopFilePfx(string srcFile, string encFile, string pfxfile, string pfxpwd, string encAlg = "1.2.840.113549.3.4")
+        public ERet EnvelopFilePfx(string srcFile, string encFile, string pfxfile, string pfxpwd, string encAlg = "2.16.840.1.101.3.4.1.42")
         {
             try
             {
@@ -428,7 +428,7 @@ namespace Pridevio.Security
         /// <param name="publicKey">1024位公钥</param>
         /// <param name="encAlg">加密算法1.2.840.113549.3.2、1.2.840.113549.3.4、1.2.840.113549.3.7</param>
         /// <returns>[0]:成功，[1]:非对称加密结果，[2],错误描述</returns>
-        public ERet EnvelopFileAsym(string srcFile, string encFile, string publicKey, string encAlg = "1.2.840.113549.3.4")
+        public ERet EnvelopFileAsym(string srcFile, string encFile, string publicKey, string encAlg = "2.16.840.1.101.3.4.1.42")
         {
             bool tmpRet = false;
             try

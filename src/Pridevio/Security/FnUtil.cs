@@ -194,14 +194,13 @@ namespace Pridevio.Security
                 // FileMode.Create truncates an existing file.
                 using (FileStream fs = new FileStream(outFile, FileMode.Create, FileAccess.Write))
                 {
-                    // A failure here or in opening ends silently, so the caller cannot tell
-                    // whether the file was written.
+                    // A failure here or in opening is thrown on to the caller.
                     fs.Write(outBytes, 0, outBytes.Length);
                 }
             }
             catch
             {
-
+                throw;
             }
         }
         /// <summary>

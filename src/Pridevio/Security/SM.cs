@@ -161,9 +161,9 @@ namespace Pridevio.Security
 
                 return cipherText;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                throw new Exception();
+                throw new Exception(ex.Message, ex);
             }
         }
         public string SM4EncMsg(string input, string key, string algorithm = SM4_128.DEFAULT_ECB_MODE_NOPADDING)

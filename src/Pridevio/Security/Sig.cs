@@ -277,7 +277,7 @@ namespace Pridevio.Security
                         Dictionary<string, string> srcsign = new Dictionary<string, string>();
                         for (int i = 0; i < num; i++)
                         {
-                            srcsign.Add(srcDatas[i], signList[i]);
+                            srcsign[srcDatas[i]] = signList[i];
                         }
                         return ReturnUtil.Success(srcsign);
                     }

@@ -24,7 +24,7 @@ namespace EvteNo.Cores._1._0
             if (ass == null || getType == null && InstanceOB == null)
             {
                 string ipath = Pridevio.Utils.PRIDEVIOFn.GetAuxInstallPath();
-                if (Pridevio.Entities.UECfgs.CBit != null&&Pridevio.Entities.PridevioECfg.CBit.Contains("32"))
+                if (Pridevio.Entities.PridevioECfg.CBit != null&&Pridevio.Entities.PridevioECfg.CBit.Contains("32"))
                 {
                     localAssPath = Path.Combine(ipath, "CryptoKit.SGCC_ECP.x86", "Interop.CryptoKitLib.dll");
                 }else
@@ -166,6 +166,7 @@ namespace EvteNo.Cores._1._0
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                throw;
             }
             return result;
         }
@@ -180,6 +181,7 @@ namespace EvteNo.Cores._1._0
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                throw;
             }
             return result;
         }

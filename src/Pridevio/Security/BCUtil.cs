@@ -851,7 +851,7 @@ namespace Pridevio.Security
         //验证数字签名
         private static bool VerifySignatures(CmsSignedData s)
         {
-            return VerifySignatures(s, (byte[])null);
+            return VerifySignatures(s, null);
         }
 
         //验证已分离的数字签名格式
@@ -891,7 +891,7 @@ namespace Pridevio.Security
         //编码后验证已分离的数字签名格式
         private static bool VerifySignatures(CmsSignedDataParser sp)
         {
-            return VerifySignatures(sp, (byte[])null);
+            return VerifySignatures(sp, null);
         }
 
         //获取编码后PKCS7数字签名(DER) 数字签名格式

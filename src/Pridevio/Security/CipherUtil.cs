@@ -31,7 +31,7 @@ namespace Pridevio.Security
         {
             try
             {
-                Asn1Sequence seq = (Asn1Sequence)Asn1Sequence.GetInstance(Base64.Decode(encData));
+                Asn1Sequence seq = Asn1Sequence.GetInstance(Base64.Decode(encData));
 
                 if (seq == null || seq.Count < 2) return null;
                 DerObjectIdentifier algId = DerObjectIdentifier.GetInstance(seq[0]);
@@ -77,7 +77,7 @@ namespace Pridevio.Security
             {
 
 
-                Asn1Sequence seq = (Asn1Sequence)Asn1Sequence.GetInstance(Base64.Decode(pkey));
+                Asn1Sequence seq = Asn1Sequence.GetInstance(Base64.Decode(pkey));
 
                 if (seq == null || seq.Count == 0) throw new Exception("PrivateKey Format is Invalid");
 

@@ -62,7 +62,7 @@ namespace Pridevio.Security
             /// content[0] EXPLICIT ANY DEFINED BY contentType OPTIONAL
             ///  }
             /// </summary>
-            Asn1Sequence mxSig = (Asn1Sequence)Asn1Sequence.GetInstance(Convert.FromBase64String(sdata));
+            Asn1Sequence mxSig = Asn1Sequence.GetInstance(Convert.FromBase64String(sdata));
             // Element 1 is the [0] explicit content, which is unwrapped as SignedData.
             if (mxSig.Count >= 2)
             {
@@ -76,7 +76,7 @@ namespace Pridevio.Security
                 ///    signerInfos SignerInfos
                 ///    }
                 /// </summary>
-                Asn1Sequence signeddata = (Asn1Sequence)Asn1Sequence.GetInstance(Asn1TaggedObject.GetInstance(mxSig[1]).GetObject());
+                Asn1Sequence signeddata = Asn1Sequence.GetInstance(Asn1TaggedObject.GetInstance(mxSig[1]).GetObject());
                 // Index 4 is read as the SignerInfos set. That holds only when exactly one of the
                 // optional certificates and crls fields is present.
                 if (signeddata.Count >= 5)
@@ -121,35 +121,35 @@ namespace Pridevio.Security
             {
                 // Input is a Base64 ContentInfo; element 1 is unwrapped to the SignedData
                 // sequence.
-                Asn1Sequence obj = Asn1Sequence.GetInstance((object)Asn1TaggedObject.GetInstance((object)Asn1Sequence.GetInstance((object)Convert.FromBase64String(sdata))[1]).GetObject());
-                Asn1Sequence asn1Sequence = (Asn1Sequence)Asn1Sequence.GetInstance(obj[2]);
+                Asn1Sequence obj = Asn1Sequence.GetInstance(Asn1TaggedObject.GetInstance(Asn1Sequence.GetInstance(Convert.FromBase64String(sdata))[1]).GetObject());
+                Asn1Sequence asn1Sequence = Asn1Sequence.GetInstance(obj[2]);
                 // Appends recdata as [0] content to the inner contentInfo. A contentInfo holding
                 // only its type thus gains attached content.
                 Asn1EncodableVector contentInfo = Asn1EncodableVector.FromEnumerable(asn1Sequence);
-                contentInfo.Add((Asn1Encodable)new DerTaggedObject(0, (Asn1Encodable)new DerOctetString(recdata)));
+                contentInfo.Add(new DerTaggedObject(0, new DerOctetString(recdata)));
                 asn1Sequence = new DerSequence(contentInfo);
                 // SignedData is rebuilt from elements 0 to 4 of the input, read as version,
                 // digestAlgorithms, contentInfo, a tagged field and signerInfos. That layout must
                 // match, and any later element is dropped.
                 Asn1EncodableVector signedInfo = new Asn1EncodableVector();
-                signedInfo.Add((Asn1Encodable)DerInteger.GetInstance((object)obj[0]));
-                signedInfo.Add((Asn1Encodable)Asn1Set.GetInstance((object)obj[1]));
-                signedInfo.Add((Asn1Encodable)asn1Sequence);
-                signedInfo.Add((Asn1Encodable)Asn1TaggedObject.GetInstance((object)obj[3]));
-                signedInfo.Add((Asn1Encodable)Asn1Set.GetInstance((object)obj[4]));
+                signedInfo.Add(DerInteger.GetInstance(obj[0]));
+                signedInfo.Add(Asn1Set.GetInstance(obj[1]));
+                signedInfo.Add(asn1Sequence);
+                signedInfo.Add(Asn1TaggedObject.GetInstance(obj[3]));
+                signedInfo.Add(Asn1Set.GetInstance(obj[4]));
                 Asn1EncodableVector encodableVector = new Asn1EncodableVector();
                 // The PKCS#7 signedData content type wraps the rebuilt SignedData.
-                encodableVector.Add((Asn1Encodable)new DerObjectIdentifier("1.2.840.113549.1.7.2"));
-                encodableVector.Add((Asn1Encodable)new DerTaggedObject(0, (Asn1Encodable)new DerSequence(signedInfo)));
-                MemoryStream memoryStream = (MemoryStream)null;
-                Asn1OutputStream asn1OutputStream = (Asn1OutputStream)null;
+                encodableVector.Add(new DerObjectIdentifier("1.2.840.113549.1.7.2"));
+                encodableVector.Add(new DerTaggedObject(0, new DerSequence(signedInfo)));
+                MemoryStream memoryStream = null;
+                Asn1OutputStream asn1OutputStream = null;
                 try
                 {
                     using (memoryStream = new MemoryStream())
                     {
-                        using (asn1OutputStream = new Asn1OutputStream((Stream)memoryStream))
+                        using (asn1OutputStream = new Asn1OutputStream(memoryStream))
                         {
-                            asn1OutputStream.WriteObject((Asn1Object)new DerSequence(encodableVector));
+                            asn1OutputStream.WriteObject(new DerSequence(encodableVector));
                             if (memoryStream != null)
                                 return memoryStream.ToArray();
                         }
@@ -178,9 +178,9 @@ namespace Pridevio.Security
             catch
             {
                 // Any parse or encoding failure gives null instead of an exception.
-                return (byte[])null;
+                return null;
             }
-            return (byte[])null;
+            return null;
         }
         /// <summary>
         /// 字节流转换到文件

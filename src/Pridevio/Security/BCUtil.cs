@@ -61,11 +61,7 @@ namespace Pridevio.Security
                     try
                     {
                         new CmsEnvelopedDataParser(srcData);
-                        definiteLength = true;
-                        if (definiteLength)
-                        {
-                            flag = 2;
-                        }
+                        flag = 2;
                     }
                     catch
                     {
@@ -89,10 +85,8 @@ namespace Pridevio.Security
             //数字签名?
             try
             {
-                bool definiteLength = false;
                 new CmsSignedDataParser(srcData);
-                definiteLength = true;
-                return definiteLength;
+                return true;
             }
             catch
             {
@@ -107,10 +101,8 @@ namespace Pridevio.Security
             new Asn1StreamParser(srcData);
             try
             {
-                bool definiteLength = false;
-                CmsEnvelopedDataParser ds = new CmsEnvelopedDataParser(srcData);
-                definiteLength = true;
-                return definiteLength;
+                new CmsEnvelopedDataParser(srcData);
+                return true;
             }
             catch
             {

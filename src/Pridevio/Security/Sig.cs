@@ -100,7 +100,6 @@ namespace Pridevio.Security
 
         public ERet SignMsgPKCS1(string srcData, string pfxbase64, string pwd, string sigAlg = Consts.SigSHA1)
         {
-            string sigRes = string.Empty;
             try
             {
                 var pfxder = Convert.FromBase64String(pfxbase64);
@@ -116,7 +115,6 @@ namespace Pridevio.Security
 
         public ERet SignMsgDetachedPfx(string srcData, string pfxFile, string pfxPwd, string sigAlg = Consts.SigSHA1)
         {
-            string sigRes = string.Empty;
             try
             {
                 X509Certificate2 sigCert = new X509Certificate2(pfxFile, pfxPwd, X509KeyStorageFlags.Exportable);
@@ -215,7 +213,6 @@ namespace Pridevio.Security
 
         public ERet SignMsgEncapsulatedPfx(string srcData, string pfxFile, string pfxPwd, string sigAlg = Consts.SigSHA1)
         {
-            string sigRes = string.Empty;
             try
             {
                 X509Certificate2 sigCert = new X509Certificate2(pfxFile, pfxPwd, X509KeyStorageFlags.Exportable);
@@ -256,7 +253,6 @@ namespace Pridevio.Security
         public ERet SignMsgMulti(string[] srcDatas, string certDn,
             string sigAlg = Consts.SigSHA1, bool encapsulate = false, bool bSrcKey = false)
         {
-            string sigRes = string.Empty;
             try
             {
                 var cert = Utils.CertUtil.GetAvailableSingleCert(128, certDn);
@@ -337,7 +333,6 @@ namespace Pridevio.Security
 
         public ERet SignFileDetachedPfx(string srcFile, string sigFile, string pfxfile, string pfxpwd, string sigAlg = Consts.SigSHA1)
         {
-            string sigRes = string.Empty;
             try
             {
                 X509Certificate2 sigCert = new X509Certificate2(pfxfile, pfxpwd, X509KeyStorageFlags.Exportable);
@@ -352,7 +347,6 @@ namespace Pridevio.Security
 
         public ERet SignFileEncapsulatedPfx(string srcFile, string sigFile, string pfxfile, string pfxpwd, string sigAlg = Consts.SigSHA1)
         {
-            string sigRes = string.Empty;
             try
             {
                 X509Certificate2 sigCert = new X509Certificate2(pfxfile, pfxpwd, X509KeyStorageFlags.Exportable);
@@ -503,8 +497,6 @@ namespace Pridevio.Security
         public ERet Mix_Sig_Enc_SigFileAttach(string srcFile, string outFile, string certDn, string keybase64,
             string sigAlg, string encalg, bool encapsulate)
         {
-            ERet ret = new ERet();
-            string sigRes = string.Empty;
             try
             {
                 var cert = Utils.CertUtil.GetAvailableSingleCert(128, certDn);

@@ -873,7 +873,7 @@ namespace EvteNo.BLL
                     msg = msg.Replace("\"", "");
                     if (msg.Trim().Equals("0"))
                     {
-                        msgResult.Code = "0";
+                        msgResult.Code = Consts.Success;
                         msgResult.Result = "success";
                     }
                     else

@@ -20,13 +20,13 @@ namespace Pridevio.Security
         /// <param name="encCert">加密证书</param>
         /// <param name="encAlg">加密算法1.2.840.113549.3.2、1.2.840.113549.3.4、1.2.840.113549.3.7</param> 
         /// <returns>[0]:成功，[1]:"字符串时返回的加密串，数组时返回密钥加密”[2],错误描述</returns>
-        private ERet EnvelopMsg(string data,X509Certificate2 encCert,string encAlg = "1.2.840.113549.3.4")
+        private ERet EnvelopMsg(string data,X509Certificate2 encCert,string encAlg = Consts.EncRC4)
         {
             string encData = string.Empty;
             try
             {
 
-                if (encCert == null) { Globals.logger.Error("没有获取到证书"); }
+                if (encCert == null) { Globals.logger.Error(Errs.ErrMsg.CertEmpty); }
                 else
                 {
                     encData = BCUtil.EnvelopMsg(data, encCert, encAlg);
@@ -51,13 +51,13 @@ namespace Pridevio.Security
         /// <param name="encCert">加密证书</param>
         /// <param name="encAlg">加密算法1.2.840.113549.3.2、1.2.840.113549.3.4、1.2.840.113549.3.7</param> 
         /// <returns>[0]:成功，[1]:"字符串时返回的加密串，数组时返回密钥加密”[2],错误描述</returns>
-        private ERet EnvelopMsg(string[] data, X509Certificate2 encCert, string encAlg = "1.2.840.113549.3.4")
+        private ERet EnvelopMsg(string[] data, X509Certificate2 encCert, string encAlg = Consts.EncRC4)
         {
             string[] encdata = null;
             try
             {
 
-                if (encCert == null) { Globals.logger.Error("没有获取到证书"); }
+                if (encCert == null) { Globals.logger.Error(Errs.ErrMsg.CertEmpty); }
                 else
                 { encdata = BCUtil.EnvelopMsg(data, encCert, encAlg); }
             }
@@ -109,7 +109,7 @@ namespace Pridevio.Security
             {
                 X509Certificate2 encCert = new X509Certificate2(Convert.FromBase64String(certBase64));
                 ERet tmpRet = EnvelopMsg(data, encCert, encAlg);
-                if (bSrcKey && tmpRet.Code == "0")
+                if (bSrcKey && tmpRet.Code == Consts.Success)
                 {
                     Dictionary<string, string> dicData = new Dictionary<string, string>();
                     string[] encArray = tmpRet.Result as string[];
@@ -141,7 +141,7 @@ namespace Pridevio.Security
             try
             {
 
-                if (string.IsNullOrEmpty(publicKey)) { Globals.logger.Error("没有获取到密钥对"); }
+                if (string.IsNullOrEmpty(publicKey)) { Globals.logger.Error(Errs.ErrMsg.AsymEmpty); }
                 else
                 {
                     encData = BCUtil.EnvelopMsgAsym(data, publicKey, encAlg);
@@ -214,7 +214,7 @@ namespace Pridevio.Security
             string data = string.Empty;
             try
             {
-                if (encCert == null) { Globals.logger.Error("没有获取到证书"); }
+                if (encCert == null) { Globals.logger.Error(Errs.ErrMsg.CertEmpty); }
                 else
                 {
                     data = BCUtil.DecryptMsg(encData, encCert);
@@ -249,7 +249,7 @@ namespace Pridevio.Security
             {
                 //证书内容，用于解密用
                 X509Certificate2 encCert = CertUtil.GetAvailableSingleCert((int)EnumCertUsage.Encryption, certDn);
-                if (encCert == null) { Globals.logger.Error("没有获取到证书"); }
+                if (encCert == null) { Globals.logger.Error(Errs.ErrMsg.CertEmpty); }
                 else
                 {
                     data = BCUtil.DecryptMsg(encData, encCert.PrivateKey);
@@ -303,7 +303,7 @@ namespace Pridevio.Security
             string data = string.Empty;
             try
             {
-                if (privateKey == null) { Globals.logger.Error("没有获取到密钥对"); }
+                if (privateKey == null) { Globals.logger.Error(Errs.ErrMsg.AsymEmpty); }
                 else
                 {
                     data = BCUtil.DecryptMsgAsym(encData, privateKey);
@@ -334,14 +334,14 @@ namespace Pridevio.Security
         /// <param name="encCert">加密证书</param>
         /// <param name="encAlg">加密算法1.2.840.113549.3.2、1.2.840.113549.3.4、1.2.840.113549.3.7</param>
         /// <returns>[0]:成功，[1]:"，[2],错误描述</returns>
-        private ERet EnvelopFile(string srcFile, string encFile, X509Certificate2 encCert, string encAlg = "1.2.840.113549.3.4")
+        private ERet EnvelopFile(string srcFile, string encFile, X509Certificate2 encCert, string encAlg = Consts.EncRC4)
         {
 
             bool ret = false;
             try
             {
 
-                if (encCert == null) { Globals.logger.Error("没有获取到证书"); }
+                if (encCert == null) { Globals.logger.Error(Errs.ErrMsg.CertEmpty); }
                 else
                 {
                     ret = BCUtil.EnvelopFile(srcFile, encFile, encCert, encAlg);
@@ -434,7 +434,7 @@ namespace Pridevio.Security
             try
             {
 
-                if (publicKey == null) { Globals.logger.Error("没有获取到密钥对"); }
+                if (publicKey == null) { Globals.logger.Error(Errs.ErrMsg.AsymEmpty); }
                 else
                 {
                     tmpRet = BCUtil.EnvelopFileAsym(srcFile, encFile, publicKey, encAlg);
@@ -466,7 +466,7 @@ namespace Pridevio.Security
             try
             {
 
-                if (encCert == null) { Globals.logger.Error("没有获取到证书"); }
+                if (encCert == null) { Globals.logger.Error(Errs.ErrMsg.CertEmpty); }
                 else
                 {
                     ret = BCUtil.DecryptFile(encFile, decFile, encCert);
@@ -498,7 +498,7 @@ namespace Pridevio.Security
             {
                 //证书内容，用于解密用
                 X509Certificate2 encCert = CertUtil.GetAvailableSingleCert((int)EnumCertUsage.Encryption, certDn);
-                if (encCert == null) { Globals.logger.Error("没有获取到证书"); }
+                if (encCert == null) { Globals.logger.Error(Errs.ErrMsg.CertEmpty); }
                 else
                 {
                     ret = BCUtil.DecryptFile(encFile, decFile, encCert.PrivateKey);
@@ -525,7 +525,7 @@ namespace Pridevio.Security
             {
                 //证书内容，用于解密用
                   X509Certificate2 encCert =  CertUtil.GetAvailableSingleCert((int)EnumCertUsage.Encryption, certDn);
-                if (encCert == null) { Globals.logger.Error("没有获取到证书"); }
+                if (encCert == null) { Globals.logger.Error(Errs.ErrMsg.CertEmpty); }
                 else
                 {
                     ret = BCUtil.DecryptFile(encFilebys, decFile, encCert.PrivateKey);
@@ -572,7 +572,7 @@ namespace Pridevio.Security
             try
             {
 
-                if (privateKey == null) { Globals.logger.Error("没有获取到密钥对"); }
+                if (privateKey == null) { Globals.logger.Error(Errs.ErrMsg.AsymEmpty); }
                 else
                 {
                     ret = BCUtil.DecryptFileAsym(encFile, decFile, privateKey);

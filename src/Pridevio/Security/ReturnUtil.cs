@@ -18,7 +18,7 @@ namespace Pridevio.Security
         /// <returns></returns>
         public static ERet Success(object data, string desc = "Success")
         {
-            return new ERet() { Code = "0", Message = desc, Result = data };
+            return new ERet() { Code = Consts.Success, Message = desc, Result = data };
         }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace Pridevio.Security
         /// <returns></returns>
         public static string SuccessJson(object data, string desc = "Success")
         {
-            return JsonUtil.Serialize(new ERet() { Code = "0", Message = desc, Result = data });
+            return JsonUtil.Serialize(new ERet() { Code = Consts.Success, Message = desc, Result = data });
         }
         /// <summary>
         /// 失败
@@ -74,7 +74,7 @@ namespace Pridevio.Security
         public static ERet Exception(Exception ex)
         {
             // Every exception maps to the fixed code "0x400000", carrying only its message.
-            return new ERet() { Message = ex.Message, Code = $"0x{400000}" };
+            return new ERet() { Message = ex.Message, Code = $"0x{(int)Errs.ErrCode.Exp}" };
         }
     }
 }

@@ -74,7 +74,7 @@ namespace Pridevio.Security
                 RecipientIdentifiersKeyVector.Add(new DerOctetString(SM2EncBytes));
 
                 Asn1EncodableVector RecipientIdentifiersVector = new Asn1EncodableVector();
-                RecipientIdentifiersVector.Add(new DerObjectIdentifier("1.2.156.10197.1.104"));
+                RecipientIdentifiersVector.Add(new DerObjectIdentifier(Consts.Sm4blcalg));
                 RecipientIdentifiersVector.Add(new DerOctetString(iv));
                 //encecdata
                 Asn1EncodableVector vectorEncDatas = new Asn1EncodableVector();

@@ -36,7 +36,7 @@ namespace Pridevio.Security
         /// <returns></returns>
         public static bool AreSM2Alg(string alg)
         {
-            bool isMatch = alg == "1.2.156.10197.1.501" || alg.Contains("1.2.156.10197.1.301");
+            bool isMatch = alg == Consts.SM3withSM2 || alg.Contains(Consts.Sm2elcalg);
             if (!isMatch)
             {
                 isMatch = AreSM3Digest(alg);
@@ -51,7 +51,7 @@ namespace Pridevio.Security
 
         public static bool AreSM3Digest(string alg)
         {
-            return alg == "1.2.156.10197.1.401" || DigestAlgorithms.GetDigest(alg) == "SM3";
+            return alg == Consts.Sm3elcalg || DigestAlgorithms.GetDigest(alg) == "SM3";
         }
     }
 

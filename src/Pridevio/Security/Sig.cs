@@ -73,7 +73,7 @@ namespace Pridevio.Security
             string sigRes = string.Empty;
             try
             {
-                var cert = Utils.CertUtil.GetAvailableSingleCert(128, certDn);
+                var cert = Utils.CertUtil.GetAvailableSingleCert((int)X509KeyUsageFlags.DigitalSignature, certDn);
                 if (cert == null)
                 {
                     Globals.logger.Error(Errs.ErrMsg.CertEmpty);
@@ -186,7 +186,7 @@ namespace Pridevio.Security
             string sigRes = string.Empty;
             try
             {
-                var cert = Utils.CertUtil.GetAvailableSingleCert(128, certDn);
+                var cert = Utils.CertUtil.GetAvailableSingleCert((int)X509KeyUsageFlags.DigitalSignature, certDn);
                 if (cert == null)
                 {
                     Globals.logger.Error(Errs.ErrMsg.CertEmpty);
@@ -255,7 +255,7 @@ namespace Pridevio.Security
         {
             try
             {
-                var cert = Utils.CertUtil.GetAvailableSingleCert(128, certDn);
+                var cert = Utils.CertUtil.GetAvailableSingleCert((int)X509KeyUsageFlags.DigitalSignature, certDn);
                 if (cert == null)
                 {
                     Globals.logger.Error(Errs.ErrMsg.CertEmpty);
@@ -426,7 +426,7 @@ namespace Pridevio.Security
             string sigRes = string.Empty;
             try
             {
-                var cert = Utils.CertUtil.GetAvailableSingleCert(128, certDn);
+                var cert = Utils.CertUtil.GetAvailableSingleCert((int)X509KeyUsageFlags.DigitalSignature, certDn);
                 if (cert == null)
                 {
                     Globals.logger.Error(Errs.ErrMsg.CertEmpty);
@@ -499,7 +499,7 @@ namespace Pridevio.Security
         {
             try
             {
-                var cert = Utils.CertUtil.GetAvailableSingleCert(128, certDn);
+                var cert = Utils.CertUtil.GetAvailableSingleCert((int)X509KeyUsageFlags.DigitalSignature, certDn);
                 if (cert == null)
                 {
                     Globals.logger.Error(Errs.ErrMsg.CertEmpty);

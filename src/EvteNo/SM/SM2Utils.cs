@@ -19,7 +19,7 @@ namespace EvteNo.SM
             ECPoint c1 = cipher.Init_enc(sm2, userKey);
             byte[] c2 = cipher.Encrypt(data);
             byte[] c3 = new byte[32];
-            cipher.Dofinal(c3);
+            cipher.DoFinal(c3);
             return Arrays.ConcatenateAll(c1.GetEncoded(false), c3, c2);
         }
     }

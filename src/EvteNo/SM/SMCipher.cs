@@ -25,7 +25,7 @@ namespace EvteNo.SM
 
         private byte keyOff;
 
-        private void SM3_Init(SM3Digest sm3_digest, byte[] pubKey, SM2 sm22)
+        private void SM3_Init(SM3Digest sm3_digest, byte[] pubKey, SM2 sm2)
         {
             byte[] id = new byte[] { 49, 50, 51, 52, 53, 54, 55, 56, 49, 50, 51, 52, 53, 54, 55, 56 };
             byte[] temp1 = new byte[32];
@@ -34,7 +34,7 @@ namespace EvteNo.SM
             if (pubKey.Length != 64) return;
             System.Array.Copy(pubKey, 0, temp1, 0, 32);
             System.Array.Copy(pubKey, 32, temp2, 0, 32);
-            sm22.Sm2GetZ(id, temp1, temp2);
+            sm2.Sm2GetZ(id, temp1, temp2);
         }
 
         private void SM3_Update(SM3Digest sm3_digest, byte[] inputData)
@@ -141,7 +141,7 @@ namespace EvteNo.SM
             sm3c3.BlockUpdate(data, 0, data.Length);
         }
 
-        public virtual void Dofinal(byte[] c3)
+        public virtual void DoFinal(byte[] c3)
         {
             byte[] p = BigIntegers.AsUnsignedByteArray(32, p2.YCoord.ToBigInteger());
             sm3c3.BlockUpdate(p, 0, p.Length);

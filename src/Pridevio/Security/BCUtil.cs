@@ -40,18 +40,18 @@ namespace Pridevio.Security
             if (File.Exists(srcFile))
             {
                 byte[] srcData = File.ReadAllBytes(srcFile);
-                bool definiteLength = false;
+                bool isSigned = false;
 
                 //数字签名?
                 try
                 {
                     new CmsSignedDataParser(srcData);
-                    definiteLength = true;
+                    isSigned = true;
                 }
                 catch
                 {
                 }
-                if (definiteLength)
+                if (isSigned)
                 {
                     flag = 1;
                 }
@@ -76,7 +76,7 @@ namespace Pridevio.Security
         }
 
         //检查文件是否是一个数字签名结构
-        public static bool CheckIsSigndFile(string srcFile)
+        public static bool CheckIsSignedFile(string srcFile)
         {
             //读取文件流
             byte[] srcData = File.ReadAllBytes(srcFile);
@@ -95,7 +95,7 @@ namespace Pridevio.Security
         }
 
         //检查文件是否是一个数字信封形式
-        public static bool CheckIsEncdFile(string srcFile)
+        public static bool CheckIsEnvelopedFile(string srcFile)
         {
             byte[] srcData = File.ReadAllBytes(srcFile);
             new Asn1StreamParser(srcData);
@@ -556,31 +556,31 @@ namespace Pridevio.Security
         //数字签名格式 验证数字签名
         public static bool VerifyMsg(string sigData, string srcData)
         {
-            bool verifed = false;
+            bool verified = false;
             try
             {
-                verifed = VerifySignatures(new CmsSignedData(new CmsProcessableByteArray(ConvertToBytes(srcData)), Base64.Decode(sigData)));
+                verified = VerifySignatures(new CmsSignedData(new CmsProcessableByteArray(ConvertToBytes(srcData)), Base64.Decode(sigData)));
             }
             catch (Exception ex)
             {
                 logger.Error("VerifyMsgDetached Err:" + ex);
             }
-            return verifed;
+            return verified;
         }
 
         //数字签名格式 验证数字签名
         public static bool VerifyMsg(string sigData)
         {
-            bool verifed = false;
+            bool verified = false;
             try
             {
-                verifed = VerifySignatures(new CmsSignedData(Base64.Decode(sigData)));
+                verified = VerifySignatures(new CmsSignedData(Base64.Decode(sigData)));
             }
             catch (Exception ex)
             {
                 logger.Error("VerifyMsgEncapsulated Err:" + ex);
             }
-            return verifed;
+            return verified;
         }
 
         #endregion "数字签名(GB/T 20518—2006)"
@@ -643,12 +643,12 @@ namespace Pridevio.Security
                 X509Certificate[] chain = new X509Certificate[] { cert };
 
                 PKCS7 pk7 = new PKCS7(null, chain, hashAlg, false);
-                byte[] isoBytes = File.ReadAllBytes(srcFile);
+                byte[] srcData = File.ReadAllBytes(srcFile);
 
                 IExternalSignature standardSig = new X509Certificate2Signature(xcert, hashAlg);
-                byte[] sig = standardSig.Sign(isoBytes);
+                byte[] sig = standardSig.Sign(srcData);
 
-                byte[] body = encapsulate ? isoBytes : null;
+                byte[] body = encapsulate ? srcData : null;
 
                 pk7.SetExternalDigest(sig, body, standardSig.GetEncryptionAlgorithm());
                 return pk7.GetEncodedPKCS7();
@@ -695,35 +695,35 @@ namespace Pridevio.Security
         //数字签名格式 验证数字签名
         public static bool VerifyFileDetached(byte[] sigData, string srcFile)
         {
-            bool verifed = false;
+            bool verified = false;
             try
             {
                 CmsSignedDataParser sp = new CmsSignedDataParser(new CmsTypedStream(new MemoryStream(File.ReadAllBytes(srcFile), false)), Base64.Decode(sigData));
                 sp.GetSignedContent().Drain();
-                verifed = VerifySignatures(sp);
+                verified = VerifySignatures(sp);
             }
             catch (Exception ex)
             {
                 logger.Error("VerifyFileDetached Err:" + ex);
             }
-            return verifed;
+            return verified;
         }
 
         //数字签名格式 验证数字签名
         public static bool VerifyFileEncapsulated(byte[] sigData)
         {
-            bool verifed = false;
+            bool verified = false;
             try
             {
                 CmsSignedDataParser sp = new CmsSignedDataParser(sigData);
                 sp.GetSignedContent().Drain();
-                verifed = VerifySignatures(sp);
+                verified = VerifySignatures(sp);
             }
             catch (Exception ex)
             {
                 logger.Error("VerifyFileEncapsulated Err:" + ex);
             }
-            return verifed;
+            return verified;
         }
 
         #endregion "数字签名(File)"

@@ -26,9 +26,9 @@ namespace Pridevio.Security
         public const string OidDSA = "1.2.840.10040.4.1";
 
         // SM系列国密算法
-        public const string Sm4blcalg = "1.2.156.10197.1.104";
-        public const string Sm2elcalg = "1.2.156.10197.1.301";
-        public const string Sm3elcalg = "1.2.156.10197.1.401";
+        public const string OidSM4 = "1.2.156.10197.1.104";
+        public const string OidSM2 = "1.2.156.10197.1.301";
+        public const string OidSM3 = "1.2.156.10197.1.401";
         public const string SM3withSM2 = "1.2.156.10197.1.501";
         public const string SHA1WithSM2 = "1.2.156.10197.1.502";
         public const string SHA256WithSM2 = "1.2.156.10197.1.503";

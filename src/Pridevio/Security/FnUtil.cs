@@ -62,9 +62,9 @@ namespace Pridevio.Security
             /// content[0] EXPLICIT ANY DEFINED BY contentType OPTIONAL
             ///  }
             /// </summary>
-            Asn1Sequence mxSig = Asn1Sequence.GetInstance(Convert.FromBase64String(sdata));
+            Asn1Sequence contentInfo = Asn1Sequence.GetInstance(Convert.FromBase64String(sdata));
             // Element 1 is the [0] explicit content, which is unwrapped as SignedData.
-            if (mxSig.Count >= 2)
+            if (contentInfo.Count >= 2)
             {
                 /// <summary>
                 ///    8)SignedData ::= SEQUENCE {
@@ -76,7 +76,7 @@ namespace Pridevio.Security
                 ///    signerInfos SignerInfos
                 ///    }
                 /// </summary>
-                Asn1Sequence signeddata = Asn1Sequence.GetInstance(Asn1TaggedObject.GetInstance(mxSig[1]).GetObject());
+                Asn1Sequence signeddata = Asn1Sequence.GetInstance(Asn1TaggedObject.GetInstance(contentInfo[1]).GetObject());
                 // Index 4 is read as the SignerInfos set. That holds only when exactly one of the
                 // optional certificates and crls fields is present.
                 if (signeddata.Count >= 5)

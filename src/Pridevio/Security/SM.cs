@@ -74,7 +74,7 @@ namespace Pridevio.Security
                 RecipientIdentifiersKeyVector.Add(new DerOctetString(SM2EncBytes));
 
                 Asn1EncodableVector RecipientIdentifiersVector = new Asn1EncodableVector();
-                RecipientIdentifiersVector.Add(new DerObjectIdentifier(Consts.Sm4blcalg));
+                RecipientIdentifiersVector.Add(new DerObjectIdentifier(Consts.OidSM4));
                 RecipientIdentifiersVector.Add(new DerOctetString(iv));
                 //encecdata
                 Asn1EncodableVector vectorEncDatas = new Asn1EncodableVector();
@@ -83,14 +83,14 @@ namespace Pridevio.Security
 
                 vectorEncDatas.Add(new DerTaggedObject(false, 0, new DerOctetString(encedBytes)));
                 //vector SenvedData
-                Asn1EncodableVector vectorSenevedData = new Asn1EncodableVector();
-                vectorSenevedData.Add(new DerInteger(2));
-                vectorSenevedData.Add(new DerSet(new DerSequence(RecipientIdentifiersKeyVector)));//
-                vectorSenevedData.Add(new DerSequence(vectorEncDatas));//encData
+                Asn1EncodableVector vectorEnvelopedData = new Asn1EncodableVector();
+                vectorEnvelopedData.Add(new DerInteger(2));
+                vectorEnvelopedData.Add(new DerSet(new DerSequence(RecipientIdentifiersKeyVector)));//
+                vectorEnvelopedData.Add(new DerSequence(vectorEncDatas));//encData
 
                 Asn1EncodableVector vectorContinfo = new Asn1EncodableVector();
                 vectorContinfo.Add(new DerObjectIdentifier("1.2.156.10197.6.1.4.2.3"));
-                vectorContinfo.Add(new DerTaggedObject(0, new DerSequence(vectorSenevedData)));
+                vectorContinfo.Add(new DerTaggedObject(0, new DerSequence(vectorEnvelopedData)));
 
                 //MSG
                 MemoryStream mRes = null;

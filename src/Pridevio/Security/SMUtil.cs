@@ -34,24 +34,24 @@ namespace Pridevio.Security
         /// </summary>
         /// <param name="alg"></param>
         /// <returns></returns>
-        public static bool AreSM2Alg(string alg)
+        public static bool IsSM2Alg(string alg)
         {
-            bool isMatch = alg == Consts.SM3withSM2 || alg.Contains(Consts.Sm2elcalg);
+            bool isMatch = alg == Consts.SM3withSM2 || alg.Contains(Consts.OidSM2);
             if (!isMatch)
             {
-                isMatch = AreSM3Digest(alg);
+                isMatch = IsSM3Digest(alg);
             }
             return isMatch;
         }
 
-        public static bool AreSM2Alg(X509Certificate2 xcert)
+        public static bool IsSM2Alg(X509Certificate2 xcert)
         {
-            return xcert != null && AreSM2Alg(xcert.SignatureAlgorithm.Value);
+            return xcert != null && IsSM2Alg(xcert.SignatureAlgorithm.Value);
         }
 
-        public static bool AreSM3Digest(string alg)
+        public static bool IsSM3Digest(string alg)
         {
-            return alg == Consts.Sm3elcalg || DigestAlgorithms.GetDigest(alg) == "SM3";
+            return alg == Consts.OidSM3 || DigestAlgorithms.GetDigest(alg) == "SM3";
         }
     }
 

@@ -59,11 +59,10 @@ namespace EvteNo.BLL
                     Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                     if (ApiUtil.CheckParams(dictParm, need))
                     {
-                        EvteNo l_service = new EvteNo();
                         String inMsg = dictParm["data"].ToString();
                         String dn = dictParm["dn"].ToString();                        
                         String hashAlg = dictParm["hashAlg"].ToString();
-                        result = l_service.SignMsgDetached(inMsg, dn, hashAlg);
+                        result = service.SignMsgDetached(inMsg, dn, hashAlg);
                     }
                     else
                     {
@@ -94,11 +93,10 @@ namespace EvteNo.BLL
                 Dictionary<String, Object> dictParm = JsonUtil.DeserializeDict<Object>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     List<String> l_inMsgs = FnUtil.ToList(dictParm["datas"]);
                     String dn = dictParm["dn"].ToString();
                     String hashAlg = dictParm["hashAlg"].ToString();
-                    result = l_service.SignMsgsDetached(l_inMsgs, dn, hashAlg);
+                    result = service.SignMsgsDetached(l_inMsgs, dn, hashAlg);
                 }
                 else
                 {
@@ -157,12 +155,11 @@ namespace EvteNo.BLL
                     Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                     if (ApiUtil.CheckParams(dictParm, need))
                     {
-                        EvteNo l_service = new EvteNo();
                         String inMsg = dictParm["data"].ToString();
                         String dn = dictParm["dn"].ToString();
                         String hashAlg = dictParm["hashAlg"].ToString();
 
-                        result = l_service.SignMsg(inMsg, dn, hashAlg);
+                        result = service.SignMsg(inMsg, dn, hashAlg);
                     }
                     else
                     {
@@ -189,11 +186,10 @@ namespace EvteNo.BLL
                 Dictionary<String, Object> dictParm = JsonUtil.DeserializeDict<Object>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     List<String> l_InMsgs = FnUtil.ToList(dictParm["datas"]);
                     String dn = dictParm["dn"].ToString();
                     String hashAlg = dictParm["hashAlg"].ToString();
-                    result = l_service.SignMsgs(l_InMsgs, dn, hashAlg);
+                    result = service.SignMsgs(l_InMsgs, dn, hashAlg);
                 }
                 else
                 {
@@ -247,12 +243,11 @@ namespace EvteNo.BLL
                     Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                     if (ApiUtil.CheckParams(dictParm, need))
                     {
-                        EvteNo l_service = new EvteNo();
                         String srcFile = dictParm["srcFile"].ToString();
                         String dn = dictParm["dn"].ToString();
                         String hashAlg = dictParm["hashAlg"].ToString();
                         
-                        result = l_service.SignFileDetachedToMsg(srcFile, dn, hashAlg);
+                        result = service.SignFileDetachedToMsg(srcFile, dn, hashAlg);
                     }
                     else
                     {
@@ -309,13 +304,12 @@ namespace EvteNo.BLL
                     Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                     if (ApiUtil.CheckParams(dictParm, need))
                     {
-                        EvteNo l_service = new EvteNo();
                         String srcFile = dictParm["srcFile"].ToString();
                         String outFile = dictParm["outFile"].ToString();
                         String dn = dictParm["dn"].ToString();
                         String hashAlg = dictParm["hashAlg"].ToString();
                         
-                        result = l_service.SignFile(srcFile, outFile, dn, hashAlg);
+                        result = service.SignFile(srcFile, outFile, dn, hashAlg);
                     }
                     else
                     {
@@ -341,12 +335,11 @@ namespace EvteNo.BLL
                 Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     String l_inMsg = dictParm["data"].ToString();
                     String l_Val = dictParm["signVal"].ToString();
                     l_Val = l_Val.Replace("@", "+");
                     l_Val = l_Val.Replace(" ", "+");
-                    result = l_service.VerifyMsgDetached(l_Val, l_inMsg);
+                    result = service.VerifyMsgDetached(l_Val, l_inMsg);
                 }
                 else
                 {
@@ -372,11 +365,10 @@ namespace EvteNo.BLL
                 Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     String l_Val = dictParm["signVal"].ToString();
                     l_Val = l_Val.Replace("@", "+");
                     l_Val = l_Val.Replace(" ", "+");
-                    result = l_service.VerifyMsg(l_Val);
+                    result = service.VerifyMsg(l_Val);
                 }
                 else
                 {
@@ -401,12 +393,11 @@ namespace EvteNo.BLL
                 Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     String l_Val = dictParm["signVal"].ToString();
                     String l_SrcFile = dictParm["srcFile"].ToString();
                     l_Val = l_Val.Replace("@", "+");
                     l_Val = l_Val.Replace(" ", "+");
-                    result = l_service.VerifyFileDetached(l_Val, l_SrcFile);
+                    result = service.VerifyFileDetached(l_Val, l_SrcFile);
                 }
                 else
                 {
@@ -431,12 +422,11 @@ namespace EvteNo.BLL
                 Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     String l_hashVal = dictParm["signValFile"].ToString();
                     l_hashVal = l_hashVal.Replace("@", "+");
                     l_hashVal = l_hashVal.Replace(" ", "+");
                     List<String> l_SrcFiles = new List<String>(dictParm["srcFiles"].ToString().Split(new String[] { "," }, StringSplitOptions.RemoveEmptyEntries));
-                    result = l_service.VerifyFilesDetached(l_hashVal, l_SrcFiles);
+                    result = service.VerifyFilesDetached(l_hashVal, l_SrcFiles);
                 }
                 else
                 {
@@ -491,11 +481,10 @@ namespace EvteNo.BLL
                     Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                     if (ApiUtil.CheckParams(dictParm, need))
                     {
-                        EvteNo l_service = new EvteNo();
                         String hashDatas = dictParm["hashDatas"].ToString();
                         String dn = dictParm["dn"].ToString();
                         String hashAlg = dictParm["hashAlg"].ToString();
-                        result = l_service.SignHashMsgDetached(hashDatas, dn, hashAlg);
+                        result = service.SignHashMsgDetached(hashDatas, dn, hashAlg);
                     }
                     else
                     {
@@ -522,12 +511,11 @@ namespace EvteNo.BLL
                 Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     String l_Val = dictParm["signVal"].ToString();
                     l_Val = l_Val.Replace("@", "+");
                     l_Val = l_Val.Replace(" ", "+");
                     String srcFiles = dictParm["srcFiles"].ToString();
-                    result = l_service.VerifyHashMsgDetached(l_Val, srcFiles);
+                    result = service.VerifyHashMsgDetached(l_Val, srcFiles);
                 }
                 else
                 {
@@ -552,13 +540,12 @@ namespace EvteNo.BLL
                 Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     String l_inMsg = dictParm["data"].ToString();
                     String l_certinfo = dictParm["certInfo"].ToString();
                     String l_encAlg = dictParm["encAlg"].ToString();
                     l_certinfo = l_certinfo.Replace(" ","+");
                     l_certinfo = l_certinfo.Replace("@","+");
-                    result = l_service.EnvelopMsg(l_inMsg, l_certinfo, l_encAlg);
+                    result = service.EnvelopMsg(l_inMsg, l_certinfo, l_encAlg);
                 }
                 else
                 {
@@ -584,13 +571,12 @@ namespace EvteNo.BLL
                 Dictionary<String, Object> dictParm = JsonUtil.DeserializeDict<Object>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     List<String> l_inMsgs = FnUtil.ToList(dictParm["datas"]);
                     String l_certinfo = dictParm["certInfo"].ToString();
                     String l_encAlg = dictParm["encAlg"].ToString();
                     l_certinfo = l_certinfo.Replace(" ", "+");
                     l_certinfo = l_certinfo.Replace("@", "+");
-                    result = l_service.EnvelopMsgs(l_inMsgs, l_certinfo, l_encAlg);
+                    result = service.EnvelopMsgs(l_inMsgs, l_certinfo, l_encAlg);
                 }
                 else
                 {
@@ -616,14 +602,13 @@ namespace EvteNo.BLL
                 Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     String srcFile = dictParm["srcFile"].ToString();
                     String outFile = dictParm["outFile"].ToString();
                     String l_certinfo = dictParm["certInfo"].ToString();
                     String l_encAlg = dictParm["encAlg"].ToString();
                     l_certinfo = l_certinfo.Replace(" ", "+");
                     l_certinfo = l_certinfo.Replace("@", "+");
-                    result = l_service.EnvelopFile(srcFile, outFile, l_certinfo, l_encAlg);
+                    result = service.EnvelopFile(srcFile, outFile, l_certinfo, l_encAlg);
                     
                 }
                 else
@@ -650,7 +635,6 @@ namespace EvteNo.BLL
                 Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     String srcFile = dictParm["srcFile"].ToString();
                     String l_certinfo = dictParm["certInfo"].ToString();
                     String l_encAlg = dictParm["encAlg"].ToString();
@@ -659,7 +643,7 @@ namespace EvteNo.BLL
                     String hashAlg = dictParm["hashAlg"].ToString();
                     l_certinfo = l_certinfo.Replace(" ", "+");
                     l_certinfo = l_certinfo.Replace("@", "+");
-                    result = l_service.EncSignFile(srcFile, l_certinfo, l_encAlg,outFile,dn,hashAlg);
+                    result = service.EncSignFile(srcFile, l_certinfo, l_encAlg,outFile,dn,hashAlg);
                     
                 }
                 else
@@ -685,7 +669,6 @@ namespace EvteNo.BLL
                 Dictionary<String, Object> dictParm = JsonUtil.DeserializeDict<Object>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     List<String> l_inMsgs = FnUtil.ToList(dictParm["datas"]);
                     String dn = dictParm["dn"].ToString();
                     String l_certinfo = dictParm["certInfo"].ToString();
@@ -693,7 +676,7 @@ namespace EvteNo.BLL
                     l_certinfo = l_certinfo.Replace("@", "+");
                     String hashAlg = dictParm["hashAlg"].ToString();
                     String l_encAlg = dictParm["encAlg"].ToString();
-                    result = l_service.SignEnvelopMsg(l_inMsgs, dn, l_certinfo, hashAlg, l_encAlg);
+                    result = service.SignEnvelopMsg(l_inMsgs, dn, l_certinfo, hashAlg, l_encAlg);
 
                 }
                 else
@@ -721,11 +704,10 @@ namespace EvteNo.BLL
                 Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     String l_inMsg = dictParm["data"].ToString();
                     String l_dn = dictParm["dn"].ToString();
                     String l_encAlg = dictParm["encAlg"].ToString();
-                    result = l_service.EnvelopMsgByKey(l_inMsg, l_dn, l_encAlg);
+                    result = service.EnvelopMsgByKey(l_inMsg, l_dn, l_encAlg);
                 }
                 else
                 {
@@ -751,11 +733,10 @@ namespace EvteNo.BLL
                 Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     String l_inMsg = dictParm["srcFile"].ToString();
                     String l_dn = dictParm["dn"].ToString();
                     String l_outFile = dictParm["outFile"].ToString();
-                    result = l_service.EnvelopFileByKey(l_inMsg, l_dn, l_outFile);
+                    result = service.EnvelopFileByKey(l_inMsg, l_dn, l_outFile);
                 }
                 else
                 {
@@ -780,11 +761,10 @@ namespace EvteNo.BLL
                 Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     String l_EnvMsg = dictParm["strSymKeyEnvelope"].ToString();
                     l_EnvMsg =l_EnvMsg.Replace(" ", "+");
                     l_EnvMsg =l_EnvMsg.Replace("@", "+");
-                    result = l_service.DecEnvelopedMsg(l_EnvMsg);
+                    result = service.DecEnvelopedMsg(l_EnvMsg);
                 }
                 else
                 {
@@ -811,13 +791,12 @@ namespace EvteNo.BLL
                 Dictionary<String, String> dictParm = JsonUtil.DeserializeDict<String>(parmStr);
                 if (ApiUtil.CheckParams(dictParm, need))
                 {
-                    EvteNo l_service = new EvteNo();
                     String l_encFile = dictParm["encFile"].ToString();
                     String l_decFile = dictParm["decFile"].ToString();
                     String l_EnvMsg = dictParm["strSymKeyEnvelope"].ToString();
                     l_EnvMsg = l_EnvMsg.Replace(" ", "+");
                     l_EnvMsg = l_EnvMsg.Replace("@", "+");
-                    result = l_service.DecEnvelopedFile(l_encFile, l_decFile, l_EnvMsg);
+                    result = service.DecEnvelopedFile(l_encFile, l_decFile, l_EnvMsg);
                 }
                 else
                 {
@@ -853,10 +832,9 @@ namespace EvteNo.BLL
                     String l_userName = dictParm["userName"].ToString();
                     string sealInfo = ut.getSealInfo(l_pinCode, l_picID);
                     string certInfo = ut.getCertInfo(l_dnName, l_certPassword);
-                    EvteNo l_service = new EvteNo();
-                    sealInfo = l_service.SignMsg(sealInfo, l_dnName, EvteNo.SHA1);
+                    sealInfo = service.SignMsg(sealInfo, l_dnName, EvteNo.SHA1);
                     sealInfo = JsonUtil.DeserializeDict<String>(sealInfo)["Result"]?.ToString();
-                    certInfo = l_service.SignMsg(certInfo, l_dnName, EvteNo.SHA1);
+                    certInfo = service.SignMsg(certInfo, l_dnName, EvteNo.SHA1);
                     if (sealInfo == null || sealInfo.Equals("") || certInfo == null || certInfo.Equals(""))
                     {
                         msgResult.Code = "-3";
